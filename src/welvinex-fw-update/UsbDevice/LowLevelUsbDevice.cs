@@ -215,8 +215,8 @@ namespace RENSAVIA.UsbDevice
                             }
                             else
                             {
-                                Instruction instruction = new Instruction(C_NAK);
-                                retVal.Add(instruction);
+                                Instruction nakInstruction = new Instruction(C_NAK);
+                                retVal.Add(nakInstruction);
                                 ResetInternalUsbData(ref deviceIndex, ref usbInBytes, ref usbIsEtXread, ref usbIsStXread, ref usbIsDlEread,
                                     ref usbIsData,
                                     ref usbCodeNumber, ref usbCommandByte, ref usbRealInByteCount);

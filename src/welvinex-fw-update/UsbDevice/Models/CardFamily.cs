@@ -1,0 +1,7 @@
+namespace RENSAVIA.UsbDevice.Models
+{
+    public enum CardFamily
+    {
+        LfHts
+    }
+}

@@ -1,0 +1,10 @@
+namespace RENSAVIA.UsbDevice.Models
+{
+    public enum DownloadState
+    {
+        Idle,
+        InProgress,
+        Success,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace RENSAVIA.UsbDevice.Models
+{
+    public class FirmwareDownloadState
+    {
+        public DownloadState State { get; set; }
+
+        public int Percentage { get; set; }
+    }
+}

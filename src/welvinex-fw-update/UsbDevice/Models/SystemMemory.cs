@@ -1,0 +1,7 @@
+namespace RENSAVIA.UsbDevice.Models
+{
+    public class SystemMemory
+    {
+        public string SiSwVersion { get; set; }
+    }
+}
