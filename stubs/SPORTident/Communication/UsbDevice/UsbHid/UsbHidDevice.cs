@@ -21,7 +21,12 @@ namespace SPORTident.Communication.UsbDevice.UsbHid
 
         public event EventHandler<UsbHidData> DataReceived;
 
-        public event EventHandler Disconnected;
+        // No unplugging can be seen here, so it is never raised.
+        public event EventHandler Disconnected
+        {
+            add { }
+            remove { }
+        }
 
         public string DeviceName { get; set; }
 
