@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using SaReaderStandIn;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -15,7 +16,7 @@ namespace RENSAVIA.UsbDevice.Tests
     // Every test here writes the device list that the SetupAPI and HID stand-ins read.
     public class ConnectedSaDevicesTests : IDisposable, ILogEventSink
     {
-        private static readonly string DeviceListPath = Path.Combine(Path.GetTempPath(), "sa-standin-devices");
+        private static readonly string DeviceListPath = SaReader.DeviceListPath;
 
         private readonly List<LogEvent> _warnings = new List<LogEvent>();
 
