@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using RENSAVIA.UsbDevice.Exceptions;
 using RENSAVIA.UsbDevice.Models;
 using SaReaderStandIn;
+using SPORTident;
 using Xunit;
 
 namespace RENSAVIA.UsbDevice.Tests
@@ -14,6 +15,7 @@ namespace RENSAVIA.UsbDevice.Tests
     public class SaUsbDeviceTests : IDisposable
     {
         private const byte DRIVER_CARD_DETECTED = 0xA8;
+        private const byte SDATA_READ = 0xB1;
         private const int CARD_FAMILY_ADDRESS = 441;
         private const int WAIT_STARTED_MS = 300;
 
@@ -50,6 +52,22 @@ namespace RENSAVIA.UsbDevice.Tests
         public void ReadsTheFirmwareVersion(bool hid)
         {
             Assert.Equal("217", OpenReader(hid).GetFirmwareVersion());
+        }
+
+        [Fact]
+        public async Task ReadsAReplySplitAcrossTwoReads()
+        {
+            var device = OpenReader();
+            _reader.Answering = false;
+            var reading = Task.Run(() => device.GetFirmwareVersion());
+            await Task.Delay(WAIT_STARTED_MS);
+
+            byte[] reply = new Instruction(SDATA_READ, new byte[2].Concat(_reader.Memory.Take(64)).ToArray()).GetCompleteInstruction(false);
+            _reader.Write(reply.Take(64).ToArray());
+            await Task.Delay(100);
+            _reader.Write(reply.Skip(64).ToArray());
+
+            Assert.Equal("217", await reading);
         }
 
         [Fact]

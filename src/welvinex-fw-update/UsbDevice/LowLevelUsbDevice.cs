@@ -20,6 +20,20 @@ namespace RENSAVIA.UsbDevice
         private readonly UsbDevice _usbDevice;
         protected readonly InstructionQueue _instructionQueue;
 
+        // The parser's state, kept between reads so that a reply split across them is still parsed.
+        private readonly List<byte>[] _usbInBytes = { new List<byte>(), new List<byte>() };
+        private readonly byte[] _usbCommandByte = new byte[2];
+        private readonly byte[] _dataLength = new byte[2];
+        private readonly bool[] _usbIsDlEread = new bool[2];
+        private readonly bool[] _usbIsStXread = new bool[2];
+        private readonly bool[] _usbIsEtXread = new bool[2];
+        private readonly bool[] _usbIsData = new bool[2];
+        private readonly bool[] _usbIsSaCmd = new bool[2];
+        private readonly int[] _usbNakReadCount = new int[2];
+        private readonly ushort[] _usbCodeNumber = new ushort[2];
+        private readonly int[] _usbRealInByteCount = new int[2];
+        private readonly byte[] _usbInstructionLen = new byte[2];
+
         public bool IsOpen => _usbDevice.IsOpen;
 
         public LowLevelUsbDevice(DeviceInfo deviceInfo)
@@ -131,22 +145,22 @@ namespace RENSAVIA.UsbDevice
             }
         }
 
-        private static List<Instruction> GetInstructionsFromBuffer(byte[] data)
+        private List<Instruction> GetInstructionsFromBuffer(byte[] data)
         {
             int deviceIndex = 0;
             List<byte>[] usbInBuffer = { new List<byte>(), new List<byte>() };
-            List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
-            byte[] usbCommandByte = new byte[2];
-            byte[] dataLength = new byte[2];
-            bool[] usbIsDlEread = new bool[2];
-            bool[] usbIsStXread = new bool[2];
-            bool[] usbIsEtXread = new bool[2];
-            bool[] usbIsData = new bool[2];
-            bool[] usbIsSaCmd = new bool[2];
-            int[] usbNakReadCount = new int[2];
-            ushort[] usbCodeNumber = new ushort[2];
-            int[] usbRealInByteCount = new int[2];
-            byte[] usbInstructionLen = new byte[2];
+            List<byte>[] usbInBytes = _usbInBytes;
+            byte[] usbCommandByte = _usbCommandByte;
+            byte[] dataLength = _dataLength;
+            bool[] usbIsDlEread = _usbIsDlEread;
+            bool[] usbIsStXread = _usbIsStXread;
+            bool[] usbIsEtXread = _usbIsEtXread;
+            bool[] usbIsData = _usbIsData;
+            bool[] usbIsSaCmd = _usbIsSaCmd;
+            int[] usbNakReadCount = _usbNakReadCount;
+            ushort[] usbCodeNumber = _usbCodeNumber;
+            int[] usbRealInByteCount = _usbRealInByteCount;
+            byte[] usbInstructionLen = _usbInstructionLen;
 
             List<Instruction> retVal = new List<Instruction>();
 
