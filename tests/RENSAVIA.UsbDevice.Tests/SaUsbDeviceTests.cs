@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using RENSAVIA.UsbDevice.Exceptions;
 using RENSAVIA.UsbDevice.Models;
 using SaReaderStandIn;
 using SPORTident;
+using SPORTident.Communication.UsbDevice;
 using Xunit;
 
 namespace RENSAVIA.UsbDevice.Tests
@@ -30,11 +32,16 @@ namespace RENSAVIA.UsbDevice.Tests
             _reader?.Dispose();
         }
 
-        private SaUsbDevice OpenReader(bool hid = false)
+        private DeviceInfo StartReader(bool hid)
         {
             string serial = Guid.NewGuid().ToString("N").Substring(0, 8);
             _reader = new SaReader(serial, "217", hid);
-            _device = new SaUsbDevice(ConnectedSaDevices.GetConnectedUsbDevices().Single(device => device.DeviceSerial == serial));
+            return ConnectedSaDevices.GetConnectedUsbDevices().Single(device => device.DeviceSerial == serial);
+        }
+
+        private SaUsbDevice OpenReader(bool hid = false)
+        {
+            _device = new SaUsbDevice(StartReader(hid));
             _device.Open();
             return _device;
         }
@@ -68,6 +75,21 @@ namespace RENSAVIA.UsbDevice.Tests
             _reader.Write(reply.Skip(64).ToArray());
 
             Assert.Equal("217", await reading);
+        }
+
+        [Fact]
+        public void HidReadFillsTheBufferFromTheOffset()
+        {
+            using (var hidDevice = new HidUsbDevice(StartReader(true)))
+            {
+                hidDevice.Open();
+                _reader.Write(new byte[] { 1, 2, 3 });
+                Assert.True(SpinWait.SpinUntil(() => hidDevice.BytesToRead == 3, 2000));
+
+                var buffer = new byte[] { 9, 9, 0, 0, 0 };
+                Assert.Equal(3, hidDevice.Read(buffer, 2, 3));
+                Assert.Equal(new byte[] { 9, 9, 1, 2, 3 }, buffer);
+            }
         }
 
         [Fact]

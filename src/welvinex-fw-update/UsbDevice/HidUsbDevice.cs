@@ -53,7 +53,13 @@ namespace RENSAVIA.UsbDevice
 
         public override void Write(byte[] buffer, int offset, int count) => _usbHidDevice.Write(buffer, (uint)offset, (uint)count);
 
-        public override int Read(byte[] buffer, int offset, int count) => (int)_usbHidDevice.Read(ref buffer, (uint)count);
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            byte[] received = new byte[count];
+            int receivedCount = (int)_usbHidDevice.Read(ref received, (uint)count);
+            Array.Copy(received, 0, buffer, offset, receivedCount);
+            return receivedCount;
+        }
 
         private void HandleUsbHidDeviceDataReceived(object sender, UsbHidData e)
         {
