@@ -11,33 +11,50 @@ namespace RENSAVIA.UsbDevice
         private const byte C_DLE = 0x10;
         private const byte C_NAK = 0x15;
 
+        // The parser's state for each device index, kept between calls so that a frame split across them is still parsed.
+        private static readonly List<List<byte>> _inBytes = new List<List<byte>>()//received bytes waiting to be parsed.
+        {
+            new List<byte>(),
+            new List<byte>()
+        };
+        private static readonly List<byte>[] _usbInBytes = new List<byte>[2]
+        {
+            new List<byte>(),
+            new List<byte>()
+        };
+
+        private static readonly int[] _usbRealInByteCount = { 0, 0 };
+
+        private static readonly byte[] _usbCommandByte = { 0, 0 };
+        private static readonly byte[] _usbBytes = { 0, 0 };
+        private static readonly bool[] _usbIsDlEread = { false, false };
+        private static readonly bool[] _usbIsStXread = { false, false };
+        private static readonly bool[] _usbIsEtXread = { false, false };
+        private static readonly bool[] _usbIsData = { false, false };
+        private static readonly bool[] _usbIsWPread = { false, false };
+        private static readonly int[] _usbNakReadCount = { 0, 0 };
+        private static readonly ushort[] _usbCodeNumber = { 0, 0 };
+        private static readonly byte[] _usbInstructionLen = { 0, 0 };
+
         internal static List<Instruction> ReadBufferBytewise(byte deviceIndex, byte[] data)
         {
             Instruction myInstruction;
             var commands = new List<Instruction>(); //list of commands got from buffer.
-            var InBytes = new List<List<byte>>()//received bytes waiting to be parsed.
-            {
-                new List<byte>(),
-                new List<byte>()
-            };
-            var usbInBytes = new List<byte>[2]
-            {
-                new List<byte>(),
-                new List<byte>()
-            };
+            var InBytes = _inBytes;
+            var usbInBytes = _usbInBytes;
 
-            int[] usbRealInByteCount = { 0, 0 };
+            int[] usbRealInByteCount = _usbRealInByteCount;
 
-            byte[] usbCommandByte = { 0, 0 };
-            byte[] usbBytes = { 0, 0 };
-            bool[] usbIsDlEread = { false, false };
-            bool[] usbIsStXread = { false, false };
-            bool[] usbIsEtXread = { false, false };
-            bool[] usbIsData = { false, false };
-            bool[] usbIsWPread = { false, false };
-            int[] usbNakReadCount = { 0, 0 };
-            ushort[] usbCodeNumber = { 0, 0 };
-            byte[] usbInstructionLen = { 0, 0 };
+            byte[] usbCommandByte = _usbCommandByte;
+            byte[] usbBytes = _usbBytes;
+            bool[] usbIsDlEread = _usbIsDlEread;
+            bool[] usbIsStXread = _usbIsStXread;
+            bool[] usbIsEtXread = _usbIsEtXread;
+            bool[] usbIsData = _usbIsData;
+            bool[] usbIsWPread = _usbIsWPread;
+            int[] usbNakReadCount = _usbNakReadCount;
+            ushort[] usbCodeNumber = _usbCodeNumber;
+            byte[] usbInstructionLen = _usbInstructionLen;
 
             InBytes[deviceIndex].AddRange(data); //sum new recieved data with partial data one after another.
             while (InBytes != null && InBytes[deviceIndex].Count != 0)
