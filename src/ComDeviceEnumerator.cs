@@ -223,7 +223,7 @@ namespace RENSAVIA.UsbDevice
 
                         try
                         {
-                            var deviceIdPattern = new Regex(@"USB\\VID_0483&PID_5740\\(.+)$");
+                            var deviceIdPattern = new Regex($@"USB\\VID_{ConnectedSaDevices.SA3_USB_VID}&PID_{ConnectedSaDevices.SA3_USB_PID}\\(.+)$");
 
                             var comDeviceBusDescription = GetDeviceBusDescription(deviceInfoSet, deviceInfoData);
                             var comDeviceInstanceId = GetDeviceInstanceId(deviceInfoSet, deviceInfoData);

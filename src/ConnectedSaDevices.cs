@@ -60,7 +60,7 @@ namespace RENSAVIA.UsbDevice
 
         private static List<DeviceInfo> GetConnectedSa3UsbDevices()
         {
-            var deviceIdRegex = new Regex(@"USB\\VID_0483&PID_5740\\(.+)$");
+            var deviceIdRegex = new Regex($@"USB\\VID_{SA3_USB_VID}&PID_{SA3_USB_PID}\\(.+)$");
 
             var saDevicesInAttachOrder = ComDeviceEnumerator.GetAllCOMPorts()
                 .Where(comPort => comPort.BusReportedDeviceDescription == USB_DEVICE_DESCRIPTION_FOR_SA3
