@@ -205,9 +205,7 @@ namespace RENSAVIA.UsbDevice
                 int inBytesCount;
                 if (usbIsWPread[deviceIndex])
                 {
-                    inBytesCount = usbInBytes[deviceIndex].ToArray().Length;
-                    byte[] nonChkSumArray = (inBytesCount > 2) ? new byte[inBytesCount - 2] : new byte[0];
-                    System.Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 0, nonChkSumArray, 0, nonChkSumArray.Length);
+                    inBytesCount = usbInBytes[deviceIndex].Count;
                     cmdChecksum = new byte[2];
                     cmdChecksum[0] = usbInBytes[deviceIndex][inBytesCount - 2];
                     cmdChecksum[1] = usbInBytes[deviceIndex][inBytesCount - 1];
@@ -220,15 +218,15 @@ namespace RENSAVIA.UsbDevice
                 {
                     if (usbInBytes[deviceIndex] != null)
                     {
-                        inBytesCount = usbInBytes[deviceIndex].ToArray().Length;
+                        inBytesCount = usbInBytes[deviceIndex].Count;
                         cmdData = (inBytesCount > 4) ? new byte[inBytesCount - 4] : new byte[0];
-                        System.Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, cmdData, 0, cmdData.Length); ;
+                        System.Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, cmdData, 0, cmdData.Length);
                         myInstruction = new Instruction(usbCommandByte[deviceIndex], usbBytes[deviceIndex], cmdData, cmdChecksum);
                     }
                 }
                 else if (usbInBytes[deviceIndex] != null)
                 {
-                    inBytesCount = usbInBytes[deviceIndex].ToArray().Length;
+                    inBytesCount = usbInBytes[deviceIndex].Count;
                     if (inBytesCount >= 2)
                     {
                         cmdData = new byte[inBytesCount - 1];

@@ -352,8 +352,7 @@ namespace RENSAVIA.UsbDevice
 
             if (!success)
             {
-                var sysErrorCode = Marshal.GetLastWin32Error();
-                throw new Win32Exception(sysErrorCode);
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
             if (1 < classCount)

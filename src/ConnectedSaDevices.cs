@@ -79,8 +79,7 @@ namespace RENSAVIA.UsbDevice
 
             if (regMatch.Success)
             {
-                string usbSerialNumber = regMatch.Groups[1].Value;
-                return usbSerialNumber;
+                return regMatch.Groups[1].Value;
             }
             else
             {

@@ -295,10 +295,7 @@ namespace RENSAVIA.UsbDevice
                 byte[] crc = null;
                 if (usbIsSaCmd[deviceIndex])
                 {
-                    int size = usbInBytes[deviceIndex].ToArray().Length;
-                    byte[] tempBuffer = size <= 2 ? new byte[0] : new byte[size - 2];
-                    Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 0, tempBuffer, 0, tempBuffer.Length);
-
+                    int size = usbInBytes[deviceIndex].Count;
                     crc = new byte[2];
                     crc[0] = usbInBytes[deviceIndex][size - 2];
                     crc[1] = usbInBytes[deviceIndex][size - 1];
@@ -308,7 +305,7 @@ namespace RENSAVIA.UsbDevice
                 Instruction instruction = new Instruction(usbCommandByte[deviceIndex]);
                 if (usbIsSaCmd[deviceIndex] && usbInBytes[deviceIndex] != null)
                 {
-                    int size = usbInBytes[deviceIndex].ToArray().Length;
+                    int size = usbInBytes[deviceIndex].Count;
                     instructionBytes = size <= 4 ? new byte[0] : new byte[size - 4];
                     Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, instructionBytes, 0, instructionBytes.Length);
 
@@ -316,7 +313,7 @@ namespace RENSAVIA.UsbDevice
                 }
                 else if (usbInBytes[deviceIndex] != null)
                 {
-                    int size = usbInBytes[deviceIndex].ToArray().Length;
+                    int size = usbInBytes[deviceIndex].Count;
                     if (size >= 2)
                     {
                         instructionBytes = new byte[size - 1];

@@ -77,7 +77,7 @@ namespace RENSAVIA.UsbDevice
                     // give state update to gui.
                     OnDownloaderStateChanged(DownloadState.InProgress, (blockNumber * 100) / firmwareImage.NumberOfPackages);
                    
-                    SendInstruction(FIRMWARE_WRITE, pkg.ToArray(), "Write firmware: " + $"Sent package {blockNumber}/{firmwareImage.NumberOfPackages}");
+                    SendInstruction(FIRMWARE_WRITE, pkg.ToArray(), $"Write firmware: Sent package {blockNumber}/{firmwareImage.NumberOfPackages}");
                     if (!_instructionQueue.TryTake(out Instruction instruction, DEVICE_REPLY_TIMEOUT_MS))
                     {
                         throw new SaUsbDeviceException($"Did not receive any instruction from the reader for {DEVICE_REPLY_TIMEOUT_MS} ms. Aborting firmware download.");
