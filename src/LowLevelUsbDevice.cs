@@ -201,7 +201,7 @@ namespace RENSAVIA.UsbDevice
                             }
                             break;
                         case C_ETX:
-                            if (((usbInstructionLen[deviceIndex] == 0) | (usbRealInByteCount[deviceIndex] >= usbInstructionLen[deviceIndex])) & (!usbIsSaCmd[deviceIndex] | (usbRealInByteCount[deviceIndex] > 1)))
+                            if ((usbInstructionLen[deviceIndex] == 0 || usbRealInByteCount[deviceIndex] >= usbInstructionLen[deviceIndex]) && (!usbIsSaCmd[deviceIndex] || usbRealInByteCount[deviceIndex] > 1))
                             {
                                 usbIsEtXread[deviceIndex] = true;
                             }
@@ -223,7 +223,7 @@ namespace RENSAVIA.UsbDevice
 
                             break;
                         case C_NAK:
-                            if (usbIsSaCmd[deviceIndex] & usbIsStXread[deviceIndex])
+                            if (usbIsSaCmd[deviceIndex] && usbIsStXread[deviceIndex])
                             {
                                 usbIsData[deviceIndex] = true;
                             }
@@ -248,7 +248,7 @@ namespace RENSAVIA.UsbDevice
                     {
                         case 0:
                             usbCommandByte[deviceIndex] = dataByte;
-                            usbIsSaCmd[deviceIndex] = dataByte == C_STX || (dataByte >= 0x80 && !(dataByte == 0xc4));
+                            usbIsSaCmd[deviceIndex] = dataByte == C_STX || (dataByte >= 0x80 && dataByte != 0xc4);
 
                             break;
                         case 1:
