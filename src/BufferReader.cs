@@ -144,7 +144,7 @@ namespace RENSAVIA.UsbDevice
                         case 0: //first byte is command code
                             usbCommandByte[deviceIndex] = readingByte;
 
-                            usbIsWPread[deviceIndex] = ((readingByte == 0x02 || readingByte >= 0x80) && readingByte != 0xC4);
+                            usbIsWPread[deviceIndex] = ((readingByte == C_STX || readingByte >= 0x80) && readingByte != 0xC4);
                             break;
 
                         case 1: //second byte is data length, is always present
