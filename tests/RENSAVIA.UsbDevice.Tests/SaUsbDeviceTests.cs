@@ -17,7 +17,6 @@ namespace RENSAVIA.UsbDevice.Tests
     public class SaUsbDeviceTests : IDisposable
     {
         private const byte DRIVER_CARD_DETECTED = 0xA8;
-        private const byte SDATA_READ = 0xB1;
         private const int CARD_FAMILY_ADDRESS = 441;
         private const int WAIT_STARTED_MS = 300;
 
@@ -69,7 +68,7 @@ namespace RENSAVIA.UsbDevice.Tests
             var reading = Task.Run(() => device.GetFirmwareVersion());
             await Task.Delay(WAIT_STARTED_MS);
 
-            byte[] reply = new Instruction(SDATA_READ, new byte[2].Concat(_reader.Memory.Take(64)).ToArray()).GetCompleteInstruction(false);
+            byte[] reply = new Instruction(SystemMemoryReader.SDATA_READ, new byte[2].Concat(_reader.Memory.Take(64)).ToArray()).GetCompleteInstruction(false);
             _reader.Write(reply.Take(64).ToArray());
             await Task.Delay(100);
             _reader.Write(reply.Skip(64).ToArray());
